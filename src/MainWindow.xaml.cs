@@ -8,7 +8,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using OpenCvSharp.Extensions;
 
 
 namespace EgRM
@@ -1581,7 +1580,7 @@ namespace EgRM
                         }
                         else
                         {
-                            cam_no = int.Parse(last.Substring(0, 1));
+                            cam_no = int.Parse(last.Split('?')[0]);
                             cam_no = cam_no - 1;
                             Monitor.Enter(this.cam[cam_no].MAT_ans);
                             try

@@ -1,0 +1,91 @@
+using OpenCvSharp;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using Xunit;
+
+namespace EgRM.Tests
+{
+    /// <summary>
+    /// WPF が呼ぶとおりに MainWindow を作り Window_Loaded を呼んで、カメラ・監視・HTTP サーバーを一度だけ起動します。
+    /// </summary>
+    public class RunningWindow
+    {
+        public readonly MainWindow Window;
+        public readonly HttpClient Client = new HttpClient();
+
+        public RunningWindow()
+        {
+            TestFiles.Ready();
+            Window = new MainWindow();
+            typeof(MainWindow).GetMethod("Window_Loaded", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Window, new object[] { null, null });
+            Client.BaseAddress = new System.Uri("http://localhost:" + TestFiles.HttpPort + "/");
+            Assert.True(TestFiles.WaitFor(() => Window.cam[11].chk_cnt > 0 && Window.cam[0].chk_cnt > 0 && Answers()));
+        }
+
+        private bool Answers()
+        {
+            try
+            {
+                return Client.GetAsync("/").Result.StatusCode == HttpStatusCode.OK;
+            }
+            catch (System.AggregateException)
+            {
+                return false;
+            }
+        }
+    }
+
+    public class MainWindowTests : IClassFixture<RunningWindow>
+    {
+        private readonly RunningWindow run;
+
+        public MainWindowTests(RunningWindow run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void Pages_AreServedWithTheirTextReplaced_AndUnknownAddressesAre404()
+        {
+            string all = run.Client.GetStringAsync("/").Result;
+            Assert.Contains("<title>TestCams</title>", all);
+            Assert.Contains("camera_cnt=12;", all);
+            Assert.Contains("\"/SnapJpeg_all?\"", all);
+
+            string mid = run.Client.GetStringAsync("/image_mid2").Result;
+            Assert.Contains("camera_cnt=12;", mid);
+            Assert.Contains("image_cnt=2;", mid);
+            Assert.Contains("\"/SnapJpeg_mid2?\"", mid);
+
+            string one = run.Client.GetStringAsync("/image_12").Result;
+            Assert.Contains("\"/SnapJpeg_12?\"", one);
+
+            Assert.Equal(HttpStatusCode.NotFound, run.Client.GetAsync("/nothing").Result.StatusCode);
+        }
+
+        [Theory]
+        [InlineData("/SnapJpeg_12?1", 32, 24)]   // カメラ12 だけの画像 (2 桁の番号)
+        [InlineData("/SnapJpeg_mid1?1", 1920, 960)]
+        [InlineData("/SnapJpeg_all?1", 1280, 960)]
+        public void SnapJpeg_GivesTheJpegOfOneCameraAGroupOrAll(string address, int width, int height)
+        {
+            byte[] jpeg = run.Client.GetByteArrayAsync(address).Result;
+
+            using (Mat image = Cv2.ImDecode(jpeg, ImreadModes.Color))
+            {
+                Assert.Equal(width, image.Width);
+                Assert.Equal(height, image.Height);
+            }
+        }
+
+        [Fact]
+        public void LiveChk_RestartsAUsedCameraWhoseFramesStandStill()
+        {
+            Assert.True(TestFiles.WaitFor(() => run.Window.cam[0].ReStart_cnt > 0));
+            Assert.True(TestFiles.WaitFor(() => run.Window.cam[0].chk_cnt > TestFiles.FrameCount));
+            Assert.Equal(0, run.Window.cam[1].ReStart_cnt);
+        }
+    }
+}

@@ -13,9 +13,11 @@ namespace EgRM.Tests
         public void Create_TakesFramesIntoMAT_ans_AndCameraStartTakesThemAgainAfterTheEnd()
         {
             var cam = new LiveCamera(0);
+            var ans = cam.MAT_ans; // MainWindow はこの Mat でロックするので、差し替えてはならない
             cam.Create();
 
             Assert.True(TestFiles.WaitFor(() => cam.chk_cnt == TestFiles.FrameCount));
+            Assert.Same(ans, cam.MAT_ans);
             lock (cam.MAT_ans)
             {
                 Assert.Equal(64, cam.MAT_ans.Width);

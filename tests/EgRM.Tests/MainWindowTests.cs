@@ -2,6 +2,7 @@ using OpenCvSharp;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EgRM.Tests
@@ -47,31 +48,31 @@ namespace EgRM.Tests
         }
 
         [Fact]
-        public void Pages_AreServedWithTheirTextReplaced_AndUnknownAddressesAre404()
+        public async Task Pages_AreServedWithTheirTextReplaced_AndUnknownAddressesAre404()
         {
-            string all = run.Client.GetStringAsync("/").Result;
+            string all = await run.Client.GetStringAsync("/");
             Assert.Contains("<title>TestCams</title>", all);
             Assert.Contains("camera_cnt=12;", all);
             Assert.Contains("\"/SnapJpeg_all?\"", all);
 
-            string mid = run.Client.GetStringAsync("/image_mid2").Result;
+            string mid = await run.Client.GetStringAsync("/image_mid2");
             Assert.Contains("camera_cnt=12;", mid);
             Assert.Contains("image_cnt=2;", mid);
             Assert.Contains("\"/SnapJpeg_mid2?\"", mid);
 
-            string one = run.Client.GetStringAsync("/image_12").Result;
+            string one = await run.Client.GetStringAsync("/image_12");
             Assert.Contains("\"/SnapJpeg_12?\"", one);
 
-            Assert.Equal(HttpStatusCode.NotFound, run.Client.GetAsync("/nothing").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await run.Client.GetAsync("/nothing")).StatusCode);
         }
 
         [Theory]
         [InlineData("/SnapJpeg_12?1", 32, 24)]   // カメラ12 だけの画像 (2 桁の番号)
         [InlineData("/SnapJpeg_mid1?1", 1920, 960)]
         [InlineData("/SnapJpeg_all?1", 1280, 960)]
-        public void SnapJpeg_GivesTheJpegOfOneCameraAGroupOrAll(string address, int width, int height)
+        public async Task SnapJpeg_GivesTheJpegOfOneCameraAGroupOrAll(string address, int width, int height)
         {
-            byte[] jpeg = run.Client.GetByteArrayAsync(address).Result;
+            byte[] jpeg = await run.Client.GetByteArrayAsync(address);
 
             using (Mat image = Cv2.ImDecode(jpeg, ImreadModes.Color))
             {

@@ -238,8 +238,8 @@ namespace EgRM
                 MemoryStream ms = new MemoryStream();
                 byte[] imgBuf = null;
 
-                Mat frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
-                Mat frame_all2 = new Mat(new OpenCvSharp.Size(1280, 960), MatType.CV_8UC3);
+                Mat frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
+                Mat frame_all2 = new Mat(new OpenCvSharp.Size(1280, 960), MatType.CV_8UC3, Scalar.Black);
                 Mat Mat_1 = new Mat();
                 Mat Mat_2 = new Mat();
 
@@ -392,7 +392,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[0].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                            frame_all[0, 480, 0, 640] = Mat_1;
 
                                         }
 
@@ -418,7 +418,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[1].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                            frame_all[0, 480, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -442,7 +442,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[2].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                            frame_all[0, 480, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -465,7 +465,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[3].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                            frame_all[480, 960, 0, 640] = Mat_1;
                                         }
                                     }
                                     finally
@@ -488,7 +488,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[4].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                            frame_all[480, 960, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -512,7 +512,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[5].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                            frame_all[480, 960, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -522,22 +522,23 @@ namespace EgRM
                                 }
                             }
 
-                            if (CameraCnt > 6 && cam[6].Camera_Use == 1)
+                            if (CameraCnt > 6)
                             {
                                 Cv2.Resize(frame_all, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                Mat_1.CopyTo(frame_all2[0, 480, 0, 640]);
-                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
+                                frame_all2[0, 480, 0, 640] = Mat_1;
+                                frame_all.Dispose();
+                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
 
                                 Monitor.Enter(this.cam[6].MAT_ans);
                                 try
                                 {
-                                    if (cam[6].MAT_ans.Empty() == false)
+                                    if (cam[6].Camera_Use == 1 && cam[6].MAT_ans.Empty() == false)
                                     {
                                         //cam画像を縮小
                                         Cv2.Resize(cam[6].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                        Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                        frame_all[0, 480, 0, 640] = Mat_1;
                                     }
                                 }
                                 finally
@@ -564,7 +565,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[7].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                            frame_all[0, 480, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -588,7 +589,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[8].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                            frame_all[0, 480, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -611,7 +612,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[9].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                            frame_all[480, 960, 0, 640] = Mat_1;
                                         }
                                     }
                                     finally
@@ -634,7 +635,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[10].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                            frame_all[480, 960, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -658,7 +659,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[11].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                            frame_all[480, 960, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -673,8 +674,9 @@ namespace EgRM
                             {
                                 Cv2.Resize(frame_all, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                Mat_1.CopyTo(frame_all2[0, 480, 640, 1280]);
-                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
+                                frame_all2[0, 480, 640, 1280] = Mat_1;
+                                frame_all.Dispose();
+                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
 
                             }
 
@@ -684,7 +686,8 @@ namespace EgRM
                                 
                                 if (cam[12].Camera_Use == 1)
                                 {
-                                    frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
+                                    frame_all.Dispose();
+                                    frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
 
                                     Monitor.Enter(this.cam[12].MAT_ans);
                                     try
@@ -694,7 +697,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[12].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                            frame_all[0, 480, 0, 640] = Mat_1;
                                         }
                                     }
                                     finally
@@ -718,7 +721,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[13].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                            frame_all[0, 480, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -741,7 +744,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[14].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                            frame_all[0, 480, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -764,7 +767,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[15].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                            frame_all[480, 960, 0, 640] = Mat_1;
                                         }
                                     }
                                     finally
@@ -788,7 +791,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[16].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                            frame_all[480, 960, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -811,7 +814,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[17].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                            frame_all[480, 960, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -825,8 +828,9 @@ namespace EgRM
                             {
                                 Cv2.Resize(frame_all, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                Mat_1.CopyTo(frame_all2[480, 960, 0, 640]);
-                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
+                                frame_all2[480, 960, 0, 640] = Mat_1;
+                                frame_all.Dispose();
+                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
 
                             }
 
@@ -836,7 +840,8 @@ namespace EgRM
                             {
                                 if (cam[18].Camera_Use == 1)
                                 {
-                                    frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
+                                    frame_all.Dispose();
+                                    frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
 
                                     Monitor.Enter(this.cam[18].MAT_ans);
                                     try
@@ -846,7 +851,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[18].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                            frame_all[0, 480, 0, 640] = Mat_1;
                                         }
                                     }
                                     finally
@@ -869,7 +874,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[19].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                            frame_all[0, 480, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -892,7 +897,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[20].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                            frame_all[0, 480, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -915,7 +920,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[21].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                            frame_all[480, 960, 0, 640] = Mat_1;
                                         }
                                     }
                                     finally
@@ -938,7 +943,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[22].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                            frame_all[480, 960, 640, 1280] = Mat_1;
                                         }
                                     }
                                     finally
@@ -961,7 +966,7 @@ namespace EgRM
                                             //cam画像を縮小
                                             Cv2.Resize(cam[23].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                            Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                            frame_all[480, 960, 1280, 1920] = Mat_1;
                                         }
                                     }
                                     finally
@@ -976,8 +981,9 @@ namespace EgRM
                             {
                                 Cv2.Resize(frame_all, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                Mat_1.CopyTo(frame_all2[480, 960, 640, 1280]);
-                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3);
+                                frame_all2[480, 960, 640, 1280] = Mat_1;
+                                frame_all.Dispose();
+                                frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
 
                             }
 
@@ -1009,7 +1015,7 @@ namespace EgRM
                                                     //cam画像を縮小
                                                     Cv2.Resize(cam[0].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                    Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                                    frame_all[0, 480, 0, 640] = Mat_1;
                                                 }
                                             }
                                             finally
@@ -1031,7 +1037,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[1].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                                        frame_all[0, 480, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1054,7 +1060,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[2].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                                        frame_all[0, 480, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1077,7 +1083,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[3].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                                        frame_all[480, 960, 0, 640] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1100,7 +1106,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[4].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                                        frame_all[480, 960, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1123,7 +1129,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[5].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                                        frame_all[480, 960, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1153,7 +1159,7 @@ namespace EgRM
                                                     //cam画像を縮小
                                                     Cv2.Resize(cam[6].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                    Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                                    frame_all[0, 480, 0, 640] = Mat_1;
                                                 }
                                             }
                                             finally
@@ -1175,7 +1181,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[7].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                                        frame_all[0, 480, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1198,7 +1204,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[8].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                                        frame_all[0, 480, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1221,7 +1227,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[9].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                                        frame_all[480, 960, 0, 640] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1244,7 +1250,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[10].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                                        frame_all[480, 960, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1267,7 +1273,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[11].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                                        frame_all[480, 960, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1298,7 +1304,7 @@ namespace EgRM
                                                     //cam画像を縮小
                                                     Cv2.Resize(cam[12].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                    Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                                    frame_all[0, 480, 0, 640] = Mat_1;
                                                 }
                                             }
                                             finally
@@ -1321,7 +1327,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[13].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                                        frame_all[0, 480, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1344,7 +1350,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[14].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                                        frame_all[0, 480, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1367,7 +1373,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[15].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                                        frame_all[480, 960, 0, 640] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1391,7 +1397,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[16].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                                        frame_all[480, 960, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1414,7 +1420,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[17].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                                        frame_all[480, 960, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1445,7 +1451,7 @@ namespace EgRM
                                                     //cam画像を縮小
                                                     Cv2.Resize(cam[18].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                    Mat_1.CopyTo(frame_all[0, 480, 0, 640]);
+                                                    frame_all[0, 480, 0, 640] = Mat_1;
                                                 }
                                             }
                                             finally
@@ -1467,7 +1473,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[19].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 640, 1280]);
+                                                        frame_all[0, 480, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1490,7 +1496,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[20].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[0, 480, 1280, 1920]);
+                                                        frame_all[0, 480, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1513,7 +1519,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[21].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 0, 640]);
+                                                        frame_all[480, 960, 0, 640] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1536,7 +1542,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[22].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 640, 1280]);
+                                                        frame_all[480, 960, 640, 1280] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1560,7 +1566,7 @@ namespace EgRM
                                                         //cam画像を縮小
                                                         Cv2.Resize(cam[23].MAT_ans, Mat_1, new OpenCvSharp.Size(640, 480), 0, 0, InterpolationFlags.Cubic);
 
-                                                        Mat_1.CopyTo(frame_all[480, 960, 1280, 1920]);
+                                                        frame_all[480, 960, 1280, 1920] = Mat_1;
                                                     }
                                                 }
                                                 finally
@@ -1603,7 +1609,7 @@ namespace EgRM
                         Mat_1.Dispose();
 
                         response.StatusCode = 200;
-                        response.OutputStream.WriteAsync(ms.ToArray(), 0, (int)ms.Length);
+                        response.OutputStream.Write(ms.ToArray(), 0, (int)ms.Length);
                         response.Close();
                     }
                     catch (Exception e)
@@ -1619,6 +1625,9 @@ namespace EgRM
                     response.StatusCode = 404;
                     response.Close();
                 }
+
+                frame_all.Dispose();
+                frame_all2.Dispose();
             }
             catch (Exception e)
             {

@@ -69,7 +69,7 @@ namespace EgRM.Tests
         [Theory]
         [InlineData("/SnapJpeg_12?1", 32, 24)]   // カメラ12 だけの画像 (2 桁の番号)
         [InlineData("/SnapJpeg_mid1?1", 1920, 960)]
-        [InlineData("/SnapJpeg_all?1", 1280, 960)]
+        [InlineData("/SnapJpeg_all?1", 1280, 960)]   // カメラ7 を使わなくても画像は 1 枚
         public async Task SnapJpeg_GivesTheJpegOfOneCameraAGroupOrAll(string address, int width, int height)
         {
             byte[] jpeg = await run.Client.GetByteArrayAsync(address);
@@ -78,6 +78,27 @@ namespace EgRM.Tests
             {
                 Assert.Equal(width, image.Width);
                 Assert.Equal(height, image.Height);
+            }
+        }
+
+        [Fact]
+        public async Task SnapJpeg_LeavesTheSlotsWithoutAPictureBlack()
+        {
+            // 使わないカメラ2 の枠と、カメラ13 以降の無い下半分は、何度読んでも黒のまま
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.True(await Brightness("/SnapJpeg_mid1?" + i, new Rect(640, 0, 640, 480)) < 2);
+                Assert.True(await Brightness("/SnapJpeg_all?" + i, new Rect(0, 480, 1280, 480)) < 2);
+            }
+        }
+
+        private async Task<double> Brightness(string address, Rect slot)
+        {
+            using (Mat image = Cv2.ImDecode(await run.Client.GetByteArrayAsync(address), ImreadModes.Color))
+            using (Mat part = new Mat(image, slot))
+            {
+                Scalar mean = Cv2.Mean(part);
+                return mean.Val0 + mean.Val1 + mean.Val2;
             }
         }
 

@@ -42,7 +42,7 @@ namespace EgRM.Tests
                 "Camera01.Camera_Use=1", "Camera01.URL=cam.avi",
                 "Camera02.Camera_Use=0", "Camera02.URL=cam.avi",
                 "Camera03.Camera_Use=1", "Camera03.URL=missing.avi",
-                "Camera07.Camera_Use=1", "Camera07.URL=cam.avi",
+                "Camera07.Camera_Use=0", "Camera07.URL=cam.avi",
                 "Camera12.Camera_Use=1", "Camera12.URL=cam12.avi",
             });
             return true;

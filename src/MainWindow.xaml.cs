@@ -241,7 +241,6 @@ namespace EgRM
                 Mat frame_all = new Mat(new OpenCvSharp.Size(1920, 960), MatType.CV_8UC3, Scalar.Black);
                 Mat frame_all2 = new Mat(new OpenCvSharp.Size(1280, 960), MatType.CV_8UC3, Scalar.Black);
                 Mat Mat_1 = new Mat();
-                Mat Mat_2 = new Mat();
 
                 if (filePath == "/")
                 {
